@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.Networking;
+using GPC;
 
 /// <summary>
 /// Downloads assets needed by the kit and send the resulting images / video paths to their caller.

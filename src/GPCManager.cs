@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
+using GPC;
 
 /// <summary>
 /// Entry point of the cross-promotion module. Call Init once with a delegate, wait for SdkReady,
