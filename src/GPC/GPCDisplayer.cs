@@ -423,7 +423,6 @@ namespace GPC
                 // Requires a GPCManager on the same GameObject as this component.
                 GPCManager gpcmanager = gameObject.GetComponent<GPCManager>();
                 gpcmanager.HandleClickedAd(placement);
-                gpcmanager.GoToStore(placement);
             };
 
             return myDelegate;
@@ -453,7 +452,6 @@ namespace GPC
                 videoUntracked = false;
                 GPCManager gpcmanager = gameObject.GetComponent<GPCManager>();
                 gpcmanager.HandleClickedAd(placement);
-                gpcmanager.GoToStore(placement);
             };
 
             return myDelegate;
