@@ -35,6 +35,8 @@ public abstract class KitTest : GPCManager.GPCDelegate, IDisposable
         Application.platform = RuntimePlatform.LinuxPlayer;
         Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
         Screen.SetResolution(768, 1024, false);
+        Screen.dpi = 160;
+        SystemInfo.deviceModel = "PC";
         GPCLogs.SetLevel(GPCLogs.LogLevel.ALL_EVENTS);
         server = new AdServer(data);
         MapHosts(server.Address, server.Address);

@@ -67,10 +67,6 @@ public class AdServer : IDisposable
     {
         string path = context.Request.Url.AbsolutePath.TrimStart('/');
         string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-        lock (requests)
-        {
-            requests.Add(new Request { method = context.Request.HttpMethod, path = path, query = context.Request.QueryString, form = HttpUtility.ParseQueryString(body) });
-        }
         string file = Path.Combine(folder, path);
         byte[] reply = Encoding.UTF8.GetBytes("{\"success\":true}");
         if (File.Exists(file))
@@ -81,6 +77,12 @@ public class AdServer : IDisposable
         {
             context.Response.StatusCode = 404;
             reply = Encoding.UTF8.GetBytes("not found");
+        }
+        // Kept once the reply is chosen, so a caller that changes the folder after seeing the
+        // request changes only later replies.
+        lock (requests)
+        {
+            requests.Add(new Request { method = context.Request.HttpMethod, path = path, query = context.Request.QueryString, form = HttpUtility.ParseQueryString(body) });
         }
         context.Response.OutputStream.Write(reply, 0, reply.Length);
         context.Response.Close();
