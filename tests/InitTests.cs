@@ -48,11 +48,14 @@ public class InitTests : KitTest
         using (AdServer prod = new AdServer(data))
         {
             MapHosts(prod.Address, server.Address);
-            StartKit(true);
-            RunUntil(() => calls.Contains("SdkReady"));
+            StartAndWaitReady();
+            Object.Destroy(manager.gameObject);
+            Assert.Empty(prod.Requests);
 
-            Assert.Single(prod.Requests, r => r.path == "api/v2/campaigns/placements");
-            Assert.Empty(Sent("api/v2/campaigns/placements"));
+            StartKit(true);
+            RunUntil(() => prod.Requests.Count == 1);
+            Assert.Equal("api/v2/campaigns/placements", prod.Requests[0].path);
+            Assert.Single(Sent("api/v2/campaigns/placements"));
         }
     }
 

@@ -177,11 +177,6 @@ namespace UnityEngine
             return gameObject.GetComponent<T>();
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return gameObject.GetComponentInChildren<T>();
-        }
-
         internal void Call(string methodName)
         {
             for (Type type = GetType(); type != null; type = type.BaseType)
@@ -378,7 +373,7 @@ namespace UnityEngine
     {
         /// <summary>
         /// Reads a prefab from Resources/{path}.txt beside the engine: one line an object, "Name:"
-        /// then its component types; an indented line is a child of the first.
+        /// then its component types; an indented line is a child of the first; # starts a comment.
         /// </summary>
         public static Object Load(string path)
         {
@@ -388,7 +383,7 @@ namespace UnityEngine
                 return null;
             }
             GameObject root = null;
-            foreach (string line in File.ReadAllLines(file).Where(l => l.Trim().Length > 0))
+            foreach (string line in File.ReadAllLines(file).Where(l => l.Trim().Length > 0 && !l.StartsWith("#")))
             {
                 string[] parts = line.Trim().Split(' ');
                 GameObject gameObject = new GameObject(parts[0].TrimEnd(':'));
