@@ -244,7 +244,7 @@ namespace UnityEngine
         // The root canvases follow on the next frame.
         public static void SetResolution(int width, int height, bool fullscreen)
         {
-            changed = width != Screen.width || height != Screen.height;
+            changed |= width != Screen.width || height != Screen.height;
             Screen.width = width;
             Screen.height = height;
         }
