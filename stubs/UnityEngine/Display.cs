@@ -63,11 +63,14 @@ namespace UnityEngine.UI
 namespace UnityEngine.Video
 {
     /// <summary>
-    /// Prepared a frame after Prepare when the file at url exists; a blank texture of a fixed size
-    /// and a clip of a fixed length whose frame advances once a frame while it plays.
+    /// Prepared a frame after Prepare when the file at url exists, else errorReceived then; a blank
+    /// texture of a fixed size and a clip of a fixed length whose frame advances once a frame while
+    /// it plays and stops at the last index, frameCount - 1, as the engine's does.
     /// </summary>
     public sealed class VideoPlayer : Component
     {
+        public delegate void ErrorEventHandler(VideoPlayer source, string message);
+
         internal const int Width = 640, Height = 360, Frames = 30;
 
         private bool preparing;
@@ -78,6 +81,7 @@ namespace UnityEngine.Video
         public Texture texture { get; private set; }
         public long frame { get; private set; }
         public ulong frameCount { get; private set; }
+        public event ErrorEventHandler errorReceived;
 
         public void Prepare()
         {
@@ -99,7 +103,7 @@ namespace UnityEngine.Video
 
         internal void Tick()
         {
-            if (playing && isPrepared && frame < (long)frameCount)
+            if (playing && isPrepared && frame < (long)frameCount - 1)
             {
                 frame++;
             }
@@ -109,6 +113,14 @@ namespace UnityEngine.Video
                 isPrepared = true;
                 texture = new Texture2D(Width, Height);
                 frameCount = Frames;
+            }
+            else if (preparing)
+            {
+                preparing = false;
+                if (errorReceived != null)
+                {
+                    errorReceived(this, "Cannot read file " + url);
+                }
             }
         }
     }

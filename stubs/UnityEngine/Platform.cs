@@ -318,16 +318,25 @@ namespace UnityEngine
         }
     }
 
-    // No Java here: every call answers the default.
+    // No Java here: no object can be built, as on a device a class without a public constructor
+    // for these arguments can't; Call answers the default.
     public class AndroidJavaObject
     {
         public AndroidJavaObject(string className, params object[] args)
         {
+            throw new AndroidJavaException("java.lang.NoSuchMethodError: no constructor for " + className);
         }
 
         public T Call<T>(string methodName, params object[] args)
         {
             return default(T);
+        }
+    }
+
+    public sealed class AndroidJavaException : Exception
+    {
+        public AndroidJavaException(string message) : base(message)
+        {
         }
     }
 }
