@@ -592,6 +592,10 @@ public class GPCManager : MonoBehaviour
             }
         }
 
+        // No more apps can come than there are entries with this name, so the request waits for
+        // all of them at most.
+        appCount = Mathf.Min(appCount, readyPlacements.Count + notReadyPlacements.Count);
+
         // When enough entries are ready, they are answered at once. Otherwise the request is
         // parked and the callback fires later from HandleNativeReady.
         if (readyPlacements.Count >= appCount)
@@ -672,12 +676,17 @@ public class GPCManager : MonoBehaviour
 
     /// <summary>
     /// Fires the parked callback only when the ready count reaches the requested count exactly.
-    /// Later ready events overshoot and return early.
+    /// Later ready events overshoot and return early, and entries of another name than the parked
+    /// request's, left from an earlier request, are not counted.
     /// </summary>
     private void HandleNativeReady(GPCPlacement nativePlacement)
     {
+        if (pendingNativeCallback == null || !nativePlacement.GetName().Equals(pendingNativePlacement.GetName()))
+        {
+            return;
+        }
         pendingNativeCount++;
-        if (pendingNativeCount != pendingNativeAskedCount || pendingNativeCallback == null)
+        if (pendingNativeCount != pendingNativeAskedCount)
         {
             return;
 

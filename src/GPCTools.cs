@@ -72,10 +72,14 @@ internal abstract class GPCTools
         }
        
         if (IsAndroid()) {
-            AndroidJavaObject getIMEI = new AndroidJavaObject("android.telephony.TelephonyManager");
-            string imei = getIMEI.Call<string>("getDeviceId");
-            if (imei != null) {
-            	return udid = imei;
+            // Where the telephony service can't be built or answer, the generated key is used.
+            try {
+                AndroidJavaObject getIMEI = new AndroidJavaObject("android.telephony.TelephonyManager");
+                string imei = getIMEI.Call<string>("getDeviceId");
+                if (imei != null) {
+                	return udid = imei;
+                }
+            } catch (AndroidJavaException) {
             }
         }
 

@@ -80,6 +80,11 @@ public class InterstitialTests : KitTest
         Assert.Equal(Cached("racer.mp4"), Panel().GetComponentInChildren<VideoPlayer>().url);
         RunUntil(() => calls.Contains("DidCloseAd 12"));
         Assert.Null(Panel());
+
+        File.Delete(Cached("racer.mp4"));
+        Assert.True(manager.ShowInterstitial(placement));
+        RunUntil(() => calls.Count(c => c == "DidCloseAd 12") == 2);
+        Assert.Null(Panel());
     }
 
     [Fact]

@@ -62,6 +62,20 @@ public class NativeAndSquareTests : KitTest
     }
 
     [Fact]
+    public void NativeInfosAskedBeyondTheEntriesComeOnceAllAreReady()
+    {
+        StartAndWaitReady();
+        GPCPlacement placement = manager.CreateNativePlacement("native");
+        List<GPCPlacement.AppInfos> infos = null;
+
+        manager.GetNativeInfos(placement, 3, (asked, list) => infos = list);
+
+        Assert.Null(infos);
+        RunUntil(() => infos != null);
+        Assert.Equal(2, infos.Count);
+    }
+
+    [Fact]
     public void ANativeTapOpensTheStoreAndTracksTheClick()
     {
         GPCPlacement.AppInfos infos = ReadyNativeInfos(1)[0];

@@ -135,5 +135,11 @@ public class RuleTests : KitTest
         Assert.Equal("tablet", downloader.GetCommonBody()["device"]);
         Screen.dpi = 480;
         Assert.Equal("phone", downloader.GetCommonBody()["device"]);
+
+        // The ID is worked out once a run: forget it, so this Android launch works it out again.
+        typeof(GPCTools).GetField("udid", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+        string udid = downloader.GetCommonBody()["udid"];
+        Assert.Equal(PlayerPrefs.GetString("udid"), udid);
+        Assert.StartsWith("gp", udid);
     }
 }

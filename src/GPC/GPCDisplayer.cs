@@ -323,12 +323,13 @@ namespace GPC
 
             RawImage img = videoWindow.gameObject.GetComponent<RawImage>();
             VideoPlayer currentVideo = videoWindow.gameObject.GetComponent<VideoPlayer>();
-            // The AudioSource goes on this object, not on the panel, so Destroy(panel) does not
-            // remove it.
-            AudioSource audioSource = gameObject.AddComponent<AudioSource>();
+            // The AudioSource goes on the panel, so Destroy(panel) removes it with the video.
+            AudioSource audioSource = panel.AddComponent<AudioSource>();
             currentVideo.EnableAudioTrack(0, true);
             currentVideo.SetTargetAudioSource(0, audioSource);
             currentVideo.url = placement.GetVideoPath();
+            // A video that fails to load or prepare takes its panel away, which ends the wait below.
+            currentVideo.errorReceived += (source, message) => Destroy(panel);
 
             currentVideo.Prepare();
 
@@ -337,8 +338,8 @@ namespace GPC
                 yield return null;
             }
 
-            // The player is gone only if the panel was destroyed while preparing. The ad is then
-            // reported closed and nothing is shown.
+            // The player is gone only if the panel was destroyed while preparing, or the video
+            // failed. The ad is then reported closed and nothing is shown.
             if (currentVideo == null)
             {
                 GPCManager gpcmanager = gameObject.GetComponent<GPCManager>();
@@ -478,9 +479,9 @@ namespace GPC
             // video click and close delegates clear it. If it is still true at the end, the video
             // ran out with no tap, and the ad is reported closed here.
             videoUntracked = true;
-            // Ends when the current frame reaches frameCount or the player is destroyed. A
-            // frameCount of 0 means the length is not known yet, so it keeps waiting.
-            while (currentVideo != null && (currentVideo.frameCount == 0 || !currentVideo.frameCount.Equals((ulong)currentVideo.frame)))
+            // Ends when the current frame reaches the last index, frameCount - 1, or the player is
+            // destroyed. A frameCount of 0 means the length is not known yet, so it keeps waiting.
+            while (currentVideo != null && (currentVideo.frameCount == 0 || !currentVideo.frameCount.Equals((ulong)currentVideo.frame + 1)))
             {
                 yield return null;
             }
