@@ -87,8 +87,9 @@ class GPCImageDownloader : MonoBehaviour
 		}
 		using (UnityWebRequest www = assetInfos.video ? UnityWebRequest.Get(assetInfos.url) : UnityWebRequestTexture.GetTexture(assetInfos.url))
 		{
-			// The handler must outlive the using block because its texture is handed to the cache.
-			www.disposeDownloadHandlerOnDispose = false; // We need the data to exist after the WWW request has been disposed, to use it in the callback
+			// The handler goes with the request: its bytes are written and its texture is handed to the
+			// cache inside the using block, and the texture outlives the handler.
+			www.disposeDownloadHandlerOnDispose = true;
 			www.chunkedTransfer = true;
 			yield return www.SendWebRequest();
 

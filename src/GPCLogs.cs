@@ -32,8 +32,8 @@ public class GPCLogs
 
 	internal static void LogWarning(string log)
 	{
-		// Warnings print only at SOME_EVENTS or FEW_EVENTS, not at ALL_EVENTS.
-		if (levelToDisplay >= LogLevel.SOME_EVENTS) {
+		// Warnings print as SOME_EVENTS messages do: at ALL_EVENTS or SOME_EVENTS.
+		if (levelToDisplay != LogLevel.NONE && levelToDisplay <= LogLevel.SOME_EVENTS) {
 			Debug.LogWarning (log);
 		}
 	}

@@ -71,13 +71,13 @@ class GPCTracker : MonoBehaviour
 					GPCLogs.LogError("Click request failed");
 				}
 			}
+			request.Dispose();
 		}
 
 		private IEnumerator SendClickTrackRequest(string url)
 		{
-			// The device ID is joined with "?", so a track link that already has a query string
-			// ends up with two.
-			url = url + "?remote_click_id=" + GPCTools.GetUDID();
+			// The device ID is joined with "&" to a track link that already has a query string.
+			url = url + (url.Contains("?") ? "&" : "?") + "remote_click_id=" + GPCTools.GetUDID();
 			// Check if user is on Android
 			if (GPCTools.IsAndroid()) {
 				GPCLogs.Log("Sending Android user on store", GPCLogs.LogLevel.ALL_EVENTS);
@@ -98,6 +98,7 @@ class GPCTracker : MonoBehaviour
 			{
 				GPCLogs.Log("Click tracking worked", GPCLogs.LogLevel.ALL_EVENTS);
 			}
+			request.Dispose();
 		}
 
 		public void TrackImpression(GPCPlacement placement)
@@ -153,6 +154,8 @@ class GPCTracker : MonoBehaviour
 				body.AddField("placementIds[" + (placements.Count + n) + "]", retryImpressionIDs[n]);
 				placementIDs.Add(retryImpressionIDs[n]);
     }
+			// The retry IDs now go with this report alone; it gives them back if it fails.
+			retryImpressionIDs = new List<int>();
 
 			// Sending POST call
 			GPCLogs.Log("Track impression of " + placements.Count + " placements", GPCLogs.LogLevel.ALL_EVENTS);
@@ -167,10 +170,9 @@ class GPCTracker : MonoBehaviour
 			if (request.isNetworkError || request.isHttpError)
 			{
 				GPCLogs.LogError(request.error);
-				// A failed send replaces the retry list with every ID in this report, which
-				// already held the earlier retry IDs, so failed IDs carry forward until a report
-				// succeeds.
-				retryImpressionIDs = placementIDs;
+				// A failed send adds every ID in this report, which already held the earlier retry
+				// IDs, to the retry list, so failed IDs carry forward until a report succeeds.
+				retryImpressionIDs.AddRange(placementIDs);
 			}
 			else
 			{
@@ -178,16 +180,16 @@ class GPCTracker : MonoBehaviour
 				if (text.Contains("\"success\":true"))
 				{
 					GPCLogs.Log("Impression tracking worked", GPCLogs.LogLevel.ALL_EVENTS);
-					// Only a 2xx reply whose body contains "success":true clears the retry list;
-					// an error status or any other body keeps the IDs for the next report.
-					retryImpressionIDs.Clear();
 				}
 				else
 				{
+					// Only a 2xx reply whose body contains "success":true counts; an error status
+					// or any other body gives the IDs back for the next report.
 					GPCLogs.LogError("Impression tracking failed");
-					retryImpressionIDs = placementIDs;
+					retryImpressionIDs.AddRange(placementIDs);
 				}
 			}
+			request.Dispose();
 		}
 
 		private IEnumerator SendImpressionTrackRequest(string url)
@@ -203,5 +205,6 @@ class GPCTracker : MonoBehaviour
 			{
 				GPCLogs.Log("Click tracking worked", GPCLogs.LogLevel.ALL_EVENTS);
 			}
+			request.Dispose();
 		}
 	}
