@@ -460,7 +460,7 @@ public class GPCManager : MonoBehaviour
         }
 
         bool seenPlacement = false;
-        bool bugFuite = false;
+        bool notReadyPlacement = false;
         List<GPCPlacement> possiblePlacements = new List<GPCPlacement>();
 
         for (int i = 0; i < fullscreenPlacements.Count; i++)
@@ -478,9 +478,9 @@ public class GPCManager : MonoBehaviour
                 }
                 else
                 {
-                    // bugFuite means an entry with this name exists but is neither seen nor ready.
-                    // It only selects the error message.
-                    bugFuite = true;
+                    // notReadyPlacement means an entry with this name exists but is neither seen nor
+                    // ready. It only selects the error message.
+                    notReadyPlacement = true;
                 }
             }
         }
@@ -489,7 +489,7 @@ public class GPCManager : MonoBehaviour
         {
             if (!seenPlacement)
             {
-                if (bugFuite)
+                if (notReadyPlacement)
                 {
                     GPCLogs.LogError("Cannot show placement " + placement.GetName() + " : no visual is ready");
                 }
@@ -739,7 +739,7 @@ public class GPCManager : MonoBehaviour
         }
 
         bool seenPlacement = false;
-        bool bugFuite = false;
+        bool notReadyPlacement = false;
         List<GPCPlacement> possiblePlacements = new List<GPCPlacement>();
 
         for (int i = 0; i < squarePlacements.Count; i++)
@@ -757,7 +757,7 @@ public class GPCManager : MonoBehaviour
                 }
                 else
                 {
-                    bugFuite = true;
+                    notReadyPlacement = true;
                 }
             }
         }
@@ -766,7 +766,7 @@ public class GPCManager : MonoBehaviour
         {
             if (!seenPlacement)
             {
-                if (bugFuite)
+                if (notReadyPlacement)
                 {
                     GPCLogs.LogError("Cannot show placement " + placement.GetName() + " : no visual is ready");
                 }
