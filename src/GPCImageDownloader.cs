@@ -24,17 +24,17 @@ class GPCImageDownloader : MonoBehaviour
 		public bool icon;
 		public int attempts;
 
-		public LoadingInfos(string u, bool v, bool i, DownloadDelegate l) {
-			url = u;
-			video = v;
-			icon = i;
+		public LoadingInfos(string url, bool video, bool icon, DownloadDelegate callback) {
+			this.url = url;
+			this.video = video;
+			this.icon = icon;
 			attempts = 0;
 			callbacks = new List<DownloadDelegate>();
-			AddCallback(l);
+			AddCallback(callback);
 		}
 
-		public void AddCallback(DownloadDelegate l) {
-			callbacks.Add(l);
+		public void AddCallback(DownloadDelegate callback) {
+			callbacks.Add(callback);
 		}
 	}
 
@@ -56,9 +56,9 @@ class GPCImageDownloader : MonoBehaviour
 	/// sharing an asset cause a single download.
 	/// </summary>
 	void Load(LoadingInfos infos) {
-		foreach (LoadingInfos i in currentLoadings) {
-			if (i.url.Equals(infos.url)) {
-				i.AddCallback(infos.callbacks[0]);
+		foreach (LoadingInfos loading in currentLoadings) {
+			if (loading.url.Equals(infos.url)) {
+				loading.AddCallback(infos.callbacks[0]);
 				return;
 			}
 		}

@@ -104,11 +104,11 @@ public class GPCPlacement
         this.seen = false;
     }
 
-    internal static GPCPlacementType GetTypeFromString(string placementName)
+    internal static GPCPlacementType GetTypeFromString(string layout)
     {
-        // The name is upper-cased before parsing, so "square" and "Square" both give SQUARE. A
-        // name matching no member makes Enum.Parse throw.
-        GPCPlacementType result = (GPCPlacementType) Enum.Parse(typeof(GPCPlacementType), placementName.ToUpper());
+        // The layout is upper-cased before parsing, so "square" and "Square" both give SQUARE. A
+        // layout matching no member makes Enum.Parse throw.
+        GPCPlacementType result = (GPCPlacementType) Enum.Parse(typeof(GPCPlacementType), layout.ToUpper());
         return result;
     }
 

@@ -74,8 +74,8 @@ internal abstract class GPCTools
         if (IsAndroid()) {
             // Where the telephony service can't be built or answer, the generated key is used.
             try {
-                AndroidJavaObject getIMEI = new AndroidJavaObject("android.telephony.TelephonyManager");
-                string imei = getIMEI.Call<string>("getDeviceId");
+                AndroidJavaObject telephonyManager = new AndroidJavaObject("android.telephony.TelephonyManager");
+                string imei = telephonyManager.Call<string>("getDeviceId");
                 if (imei != null) {
                 	return udid = imei;
                 }

@@ -205,19 +205,19 @@ namespace GPC
 
         private bool ShowFullscreenPlacement(GPCPlacement placement, UnityAction didShowCallback)
         {
-            bool shouldReturnSucces;
+            bool shouldReturnSuccess;
 
             // A placement with no video path is shown as an image.
             if (placement.GetVideoPath() == null)
             {
-                shouldReturnSucces = ShowFullscreenInterstitial(placement, didShowCallback);
+                shouldReturnSuccess = ShowFullscreenInterstitial(placement, didShowCallback);
             }
             else
             {
-                shouldReturnSucces = ShowFullscreenVideo(placement, didShowCallback);
+                shouldReturnSuccess = ShowFullscreenVideo(placement, didShowCallback);
             }
 
-            return shouldReturnSucces;
+            return shouldReturnSuccess;
         }
 
         private class TextureLoadingData
