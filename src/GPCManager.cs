@@ -322,9 +322,8 @@ public class GPCManager : MonoBehaviour
                 if (!alreadySet && gpcdelegate != null)
                 {
                     alreadySet = true;
-                    GPCPlacement willReadyPlacement = currentPlacement;
                     GPCDelegate del = gpcdelegate;
-                    willReadyPlacement.SetResourceReadyCallback((placement) => { del.PlacementReady(placement); });
+                    currentPlacement.SetResourceReadyCallback((placement) => { del.PlacementReady(placement); });
                 }
                 imageDownloader.LoadResources(currentPlacement);
                 if (returnPlacement == null)
@@ -404,9 +403,8 @@ public class GPCManager : MonoBehaviour
             {
                 if (gpcdelegate != null)
                 {
-                    GPCPlacement willReadyPlacement = currentPlacement;
                     GPCDelegate del = gpcdelegate;
-                    willReadyPlacement.SetResourceReadyCallback((placement) => { del.PlacementReady(placement); });
+                    currentPlacement.SetResourceReadyCallback((placement) => { del.PlacementReady(placement); });
                 }
                 imageDownloader.LoadResources(currentPlacement);
                 if (returnPlacement == null)
@@ -826,7 +824,7 @@ public class GPCManager : MonoBehaviour
     /// </summary>
     public bool IsReady()
     {
-        return (int)state >= (int)SDK_STATE.READY_CACHE;
+        return state >= SDK_STATE.READY_CACHE;
     }
 
     #endregion

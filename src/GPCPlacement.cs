@@ -108,8 +108,7 @@ public class GPCPlacement
     {
         // The layout is upper-cased before parsing, so "square" and "Square" both give SQUARE. A
         // layout matching no member makes Enum.Parse throw.
-        GPCPlacementType result = (GPCPlacementType) Enum.Parse(typeof(GPCPlacementType), layout.ToUpper());
-        return result;
+        return (GPCPlacementType) Enum.Parse(typeof(GPCPlacementType), layout.ToUpper());
     }
 
     // GPCDownloader Data to store data
@@ -446,9 +445,8 @@ public class GPCPlacement
     {
         // Two nulls count as equal, so a square placement without a video matches infos without
         // one.
-        bool result = videoPath == null ? 
+        return videoPath == null ?
             infos.video_url == null : videoPath.Equals(infos.video_url);
-        return result;
     }
 
     internal string GetTrackLink()

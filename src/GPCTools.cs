@@ -170,7 +170,7 @@ internal abstract class GPCTools
 
         // Only the first two characters are kept, so a longer region code like "USA" becomes "US".
         if (region.Length > 2)
-            region = region[0].ToString () + string.Empty + region[1].ToString ();
+            region = region[0].ToString () + region[1].ToString ();
 
         return region;
     }

@@ -25,9 +25,6 @@ class GPCTracker : MonoBehaviour
 
 		public void TrackClick(GPCPlacement placement)
 		{
-			string url = clickURL;
-			List<int> placementIDs = new List<int>();
-
 			Dictionary<string, string> commonBody = downloader.GetCommonBody();
 			WWWForm body = new WWWForm();
 			foreach (KeyValuePair<string, string> pair in commonBody)
@@ -35,11 +32,10 @@ class GPCTracker : MonoBehaviour
 				body.AddField(pair.Key, pair.Value);
 			}
 			body.AddField("placementId", placement.GetID());
-			placementIDs.Add(placement.GetID());
 
 			// Sending POST call
 			GPCLogs.Log("Track click for placement " + placement.GetName(), GPCLogs.LogLevel.ALL_EVENTS);
-			StartCoroutine(SendClickRequest(url, body));
+			StartCoroutine(SendClickRequest(clickURL, body));
 
 			// Sending tracker
 			if (placement.GetTrackLink() != null && !placement.GetTrackLink().Equals("null") && !placement.GetTrackLink().Equals(string.Empty))
@@ -130,7 +126,6 @@ class GPCTracker : MonoBehaviour
 				}
 			}
 
-			string url = impressionURL;
 			List<int> placementIDs = new List<int>();
 
 			Dictionary<string, string> commonBody = downloader.GetCommonBody();
@@ -159,7 +154,7 @@ class GPCTracker : MonoBehaviour
 
 			// Sending POST call
 			GPCLogs.Log("Track impression of " + placements.Count + " placements", GPCLogs.LogLevel.ALL_EVENTS);
-			StartCoroutine(SendImpressionRequest(url, body, placementIDs));
+			StartCoroutine(SendImpressionRequest(impressionURL, body, placementIDs));
 		}
 
 		private IEnumerator SendImpressionRequest(string url, WWWForm body, List<int> placementIDs)

@@ -40,8 +40,6 @@ namespace GPC
 
             PrepareCanvas();
 
-            RectTransform canvasRect = GPCCanvas.GetComponent<RectTransform>();
-
             float ratioW = CanvasResolutionW / screenSize.x;
             float ratioH = CanvasResolutionH / screenSize.y;
 
@@ -239,7 +237,7 @@ namespace GPC
 
         private void DisplayFullscreenInterstitial(GPCPlacement placement, UnityAction didShowCallback)
         {
-            GameObject panel = (GameObject)Instantiate(fullscreenPanelPrefab);
+            GameObject panel = Instantiate(fullscreenPanelPrefab);
             RawImage img = panel.transform.GetChild(0).GetComponent<RawImage>();
 
             bool isLandscape = GPCTools.IsLandscape();
@@ -316,7 +314,7 @@ namespace GPC
                 fullscreenVideoPrefab = Resources.Load("Prefabs/PanelFullscreenVideo") as GameObject;
             }
 
-            GameObject panel = (GameObject) Instantiate(fullscreenVideoPrefab);
+            GameObject panel = Instantiate(fullscreenVideoPrefab);
             panel.transform.SetParent(GPCCanvas.transform, false);
 
             RectTransform videoWindow = panel.transform.GetChild(0).GetComponent<RectTransform>();
@@ -497,8 +495,6 @@ namespace GPC
                 {
                     gpcmanager.HandleClosedAd(placement);
                 }
-
-                gpcmanager = null;
             }
 
             GPCLogs.Log("Video ended", GPCLogs.LogLevel.ALL_EVENTS);
